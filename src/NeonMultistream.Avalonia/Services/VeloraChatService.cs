@@ -142,3 +142,26 @@ public sealed class UserProfileCardService
         public string? Slug { get; set; }
     }
 }
+
+public sealed class VeloraPublicChatConnector : IAsyncDisposable
+{
+    public event Action<ConnectorChatMessage>? MessageReceived;
+    public event Action<string>? StatusChanged;
+
+    public Task ConnectAsync(string channel) => throw NotWired("chat_poll");
+    public Task SendAsync(string text, NeonLoginSession session) => throw NotWired("chat_send");
+
+    public Task DisconnectAsync()
+    {
+        StatusChanged?.Invoke("Not connected");
+        return Task.CompletedTask;
+    }
+
+    public async ValueTask DisposeAsync() => await DisconnectAsync();
+
+    private ConnectorFailureException NotWired(string operation)
+    {
+        _ = MessageReceived;
+        return new("Velora", operation, "not_wired", Models.ChatLinkState.ChatSendNotWired, "Velora chat is not wired yet.");
+    }
+}

@@ -41,6 +41,7 @@ public sealed class ChatMessage : INotifyPropertyChanged
         UnmatchedMedia = new ObservableCollection<ChatMedia>();
         Badges = new ObservableCollection<ChatBadge>(badges ?? Array.Empty<ChatBadge>());
         BadgeDisplay = new ObservableCollection<ChatBadge>();
+        BuildInlineParts();
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -205,20 +206,16 @@ public sealed class ChatMessage : INotifyPropertyChanged
                 AddTextParts(Text[cursor..word.Index]);
             }
 
-            if (codeStart > word.Index)
-            {
-                AddTextParts(Text[word.Index..codeStart]);
-            }
-
-            InlineParts.Add(ChatInlinePart.MediaPart(media));
-            matched.Add(media);
-
             var before = token[..codeIndex];
             var after = token[(codeIndex + code.Length)..];
             if (before != ":" && before.Length > 0)
             {
                 AddTextParts(before);
             }
+
+            InlineParts.Add(ChatInlinePart.MediaPart(media));
+            matched.Add(media);
+
             if (after != ":" && after.Length > 0)
             {
                 AddTextParts(after);

@@ -1,109 +1,607 @@
-using System.Windows.Input;
-using Avalonia;
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Data;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Controls.Chrome;
+using Avalonia.Data;
 using Avalonia.Media.Immutable;
-using Avalonia.Markup.Xaml;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using Avalonia;
+using NeonMultistream.Avalonia.Services;
+using NeonMultistream.Avalonia.ViewModels;
 
 namespace NeonMultistream.Avalonia.Views;
 
 public partial class MainWindow : Window
 {
-    public ICommand SelectViewCommand { get; }
+    private readonly BetaUpdateService _updates = new(null);
+    private readonly CancellationTokenSource _updateLifetime = new();
+    private readonly UserProfileCardService _userProfiles = new();
+    private bool _chatUserScrolledUp;
+    private bool _settingChatOffset;
+    private bool _checkingForUpdates;
+    private const double MinimumSidebarWidth = 200.0;
+    private const double MaximumSidebarWidth = 450.0;
+    private double _sidebarWidth = 250.0;
+    private static string SidebarWidthPath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "SybeNix",
+        "NeonMultistream",
+        "sidebar-width.json");
 
+    private OverlayWindow? _overlay;
     public MainWindow()
     {
-        SelectViewCommand = new RelayCommand(param =>
-        {
-            if (param is string viewName)
-            {
-                if (viewName == "Dashboard")
-                    SetActiveView(_dashboardView);
-                else if (viewName == "Projects")
-                    SetActiveView(_projectsView);
-                else if (viewName == "Logs")
-                    SetActiveView(_logsView);
-                else if (viewName == "Settings")
-                    SetActiveView(_settingsView);
-            }
-        });
-
+        SelectViewCommand = new RelayCommand(name => (DataContext as MainWindowViewModel)?.SelectViewCommand.Execute(name));
         InitializeComponent();
-    }
-
-    private static Control BuildViewButton()
-    {
-        var button = new Button
+        _sidebarWidth = LoadSidebarWidth();
+        ShellGrid.ColumnDefinitions[0].Width = new GridLength(_sidebarWidth);
+        SidebarResizeHandle.AddHandler(Thumb.DragCompletedEvent, (_, _) => RememberSidebarWidth(), global::Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        Closed += (_, _) => RememberSidebarWidth();
+        Closed += (_, _) => RememberWindowPlacement();
+        Closed += (_, _) => _updateLifetime.Cancel();
+        var vm = new MainWindowViewModel();
+        DataContext = vm;
+        HeaderPlatformRow.ItemsPanel = StreamTabsPanelTemplate;
+        HeaderPlatformRow.ItemTemplate = StreamTabTemplate;
+        MessageList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildViewFilteredRow());
+        DiagnosticsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildRequestLogItem());
+        SidebarRail.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildViewButton());
+        SidebarResizeHandle.Template = new FuncControlTemplate((_, _) => BuildDivider());
+        Closed += async (_, _) => await vm.DisposeAsync();
+        _placement = LoadWindowPlacement();
+        vm.PropertyChanged += HandleViewModelPropertyChanged;
+        if (_placement.Compact)
         {
-            Width = 32,
-            Height = 32,
-            Padding = new Thickness(0),
-            Background = Brushes.Transparent,
-            BorderBrush = Brushes.Transparent
-        };
-        button.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
-        button.Bind(Button.CommandProperty, new Binding("SelectViewCommand")
+            _applyingPlacement = true;
+            vm.IsCompactMode = true;
+            _applyingPlacement = false;
+        }
+        ApplyWindowPlacement(_placement);
+        HeaderBar.SizeChanged += (_, _) => UpdateHeaderOverflow();
+        vm.Messages.CollectionChanged += (_, _) => QueueScrollChatToNewest();
+        Opened += (_, _) => QueueScrollChatToNewest();
+        Opened += async (_, _) =>
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            try
             {
-                AncestorType = typeof(Window)
+                await Task.Delay(TimeSpan.FromMilliseconds(2500), _updateLifetime.Token);
+                await CheckForUpdatesAsync(manual: false);
             }
-        });
-        button.Bind(Button.CommandParameterProperty, new Binding("Name"));
-
-        var accent = new Border();
-        button.Content = accent;
-        accent.Bind(Border.BackgroundProperty, new Binding("Accent"));
-        accent.CornerRadius = new CornerRadius(8);
-        accent.Width = 26;
-        accent.Height = 26;
-
-        var grid = new Grid();
-        accent.Child = grid;
-
-        var icon = new Image();
-        grid.Children.Add(icon);
-        icon.Bind(Image.SourceProperty, new Binding("Icon"));
-        icon.Width = 16;
-        icon.Height = 16;
-        icon.Stretch = Stretch.Uniform;
-        icon.HorizontalAlignment = HorizontalAlignment.Center;
-        icon.VerticalAlignment = VerticalAlignment.Center;
-
-        var indicator = new Border();
-        grid.Children.Add(indicator);
-        indicator.Bind(Border.BackgroundProperty, new Binding("IndicatorColor"));
-        indicator.Width = 11;
-        indicator.Height = 11;
-        indicator.CornerRadius = new CornerRadius(6);
-        indicator.HorizontalAlignment = HorizontalAlignment.Right;
-        indicator.VerticalAlignment = VerticalAlignment.Bottom;
-
-        var glyph = new TextBlock();
-        indicator.Child = glyph;
-        glyph.Bind(TextBlock.TextProperty, new Binding("IndicatorGlyph"));
-        glyph.FontSize = 7;
-        glyph.FontWeight = FontWeight.Bold;
-        glyph.Foreground = new ImmutableSolidColorBrush(0xFF041016);
-        glyph.HorizontalAlignment = HorizontalAlignment.Center;
-        glyph.VerticalAlignment = VerticalAlignment.Center;
-
-        return button;
+            catch (OperationCanceledException) when (_updateLifetime.IsCancellationRequested) { }
+        };
     }
 
-    private static Control BuildDivider()
+    // A message row shows in the ALL view and in its own platform's view.
+    private Control BuildViewFilteredRow()
     {
-        var divider = new Border();
-        divider.SetValue(Border.BackgroundProperty, Brushes.Transparent, BindingPriority.Template);
+        var holder = new Panel { Children = { BuildMessageRow() } };
+        holder.Bind(IsVisibleProperty, new MultiBinding
+        {
+            Bindings = { new Binding(nameof(ChatMessage.Platform)), new Binding(nameof(MainWindowViewModel.ActiveView)) { Source = DataContext } },
+            Converter = new FuncMultiValueConverter<object?, bool>(values => values.ToList() is [string platform, string view] &&
+                (view == "ALL" || platform == (view == "YouTube" ? "YouTube Live" : view)))
+        });
+        return holder;
+    }
 
-        var line = new Border();
-        divider.Child = line;
-        line.SetValue(Layoutable.WidthProperty, 1d, BindingPriority.Template);
-        line.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0xFF283044), BindingPriority.Template);
-        line.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Right, BindingPriority.Template);
+    private async void CheckForUpdates(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        await CheckForUpdatesAsync(manual: true);
+    }
 
-        return divider;
+    private async Task CheckForUpdatesAsync(bool manual)
+    {
+        if (_checkingForUpdates || _updateLifetime.IsCancellationRequested) return;
+        _checkingForUpdates = true;
+        CheckUpdatesButton.IsEnabled = false;
+        CheckUpdatesButton.Content = "Checking…";
+
+        try
+        {
+            var release = await _updates.CheckAsync(_updateLifetime.Token);
+            if (_updateLifetime.IsCancellationRequested) return;
+
+            if (release is null)
+            {
+                if (manual)
+                {
+                    await ShowUpdateDialogAsync(
+                        "Neon beta is up to date",
+                        $"You are using the latest Avalonia beta (v{BetaUpdateService.CurrentVersionLabel}).");
+                }
+                return;
+            }
+
+            var shouldDownload = await ShowUpdateDialogAsync(
+                "Neon beta update available",
+                $"Version {release.Version} is available. You are using v{BetaUpdateService.CurrentVersionLabel}.\n\nDownload the latest beta now?",
+                offerDownload: true);
+
+            if (shouldDownload && !_updateLifetime.IsCancellationRequested)
+            {
+                var launched = await Launcher.LaunchUriAsync(release.DownloadUrl);
+                if (!launched)
+                {
+                    await ShowUpdateDialogAsync(
+                        "Unable to open download",
+                        "Your browser could not be opened. Download the latest Windows beta from the Neon MultiStream beta page.");
+                }
+            }
+        }
+        catch (OperationCanceledException) when (_updateLifetime.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            _ = ex;
+            if (manual && !_updateLifetime.IsCancellationRequested)
+            {
+                await ShowUpdateDialogAsync(
+                    "Update check failed",
+                    "Unable to check for beta updates right now. Check your internet connection and try again.");
+            }
+        }
+        finally
+        {
+            CheckUpdatesButton.Content = "Check for updates";
+            CheckUpdatesButton.IsEnabled = true;
+            _checkingForUpdates = false;
+        }
+    }
+
+    private Task<bool> ShowUpdateDialogAsync(string title, string message, bool offerDownload = false)
+    {
+        var dialog = new Window
+        {
+            Title = title,
+            Width = 440,
+            SizeToContent = global::Avalonia.Controls.SizeToContent.Height,
+            CanResize = false,
+            ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = Brush.Parse("#101521")
+        };
+
+        var actions = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+
+        if (offerDownload)
+        {
+            var download = new Button
+            {
+                Content = "Download update",
+                Background = Brush.Parse("#00C9E8"),
+                Foreground = Brush.Parse("#041016")
+            };
+            download.Click += (_, _) => dialog.Close(true);
+            actions.Children.Add(download);
+        }
+
+        var close = new Button { Content = offerDownload ? "Not now" : "OK" };
+        close.Click += (_, _) => dialog.Close(false);
+        actions.Children.Add(close);
+
+        var panel = new StackPanel
+        {
+            Margin = new global::Avalonia.Thickness(20),
+            Spacing = 16,
+            Children =
+            {
+                new TextBlock
+                {
+                    Text = title,
+                    Foreground = Brush.Parse("#00F3FF"),
+                    FontWeight = global::Avalonia.Media.FontWeight.Bold,
+                    FontSize = 16
+                },
+                new TextBlock
+                {
+                    Text = message,
+                    TextWrapping = TextWrapping.Wrap,
+                    Foreground = Brush.Parse("#F3F7FF")
+                },
+                actions
+            }
+        };
+
+        dialog.Content = panel;
+        return dialog.ShowDialog<bool>(this);
+    }
+
+    private async void AuthorPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+        {
+            return;
+        }
+
+        if (sender is not Control control ||
+            control.DataContext is not ChatMessage message)
+        {
+            return;
+        }
+
+        e.Handled = true;
+        try
+        {
+            var profile = await _userProfiles.LoadAsync(message, _updateLifetime.Token);
+            if (_updateLifetime.IsCancellationRequested) return;
+            await new UserProfileCardWindow(profile).ShowDialog(this);
+        }
+        catch (Exception ex)
+        {
+            _ = ex;
+            await ShowUpdateDialogAsync("Profile unavailable", "That user profile could not be loaded right now.");
+        }
+    }
+
+    private static double LoadSidebarWidth()
+    {
+        try
+        {
+            if (File.Exists(SidebarWidthPath))
+            {
+                var saved = System.Text.Json.JsonSerializer.Deserialize<double>(File.ReadAllText(SidebarWidthPath));
+                if (double.IsFinite(saved)) return Math.Clamp(saved, MinimumSidebarWidth, MaximumSidebarWidth);
+            }
+        }
+        catch (Exception ex)
+        { _ = ex; }
+        return 250.0;
+    }
+
+    private void RememberSidebarWidth()
+    {
+        if (Environment.GetEnvironmentVariable("NEON_SKIP_WINDOW_PERSIST") == "1") return;
+        if (DataContext is not MainWindowViewModel viewModel || !viewModel.IsSidebarExpanded) return;
+        var column = ShellGrid.ColumnDefinitions[0];
+        _sidebarWidth = Math.Clamp(column.Width.IsAbsolute ? column.Width.Value : column.ActualWidth, MinimumSidebarWidth, MaximumSidebarWidth);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SidebarWidthPath)!);
+            File.WriteAllText(SidebarWidthPath, System.Text.Json.JsonSerializer.Serialize(_sidebarWidth));
+        }
+        catch (Exception ex)
+        { _ = ex; }
+    }
+
+    private WindowPlacement _placement = WindowPlacement.Default;
+    private static string WindowPlacementPath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "SybeNix",
+        "NeonMultistream",
+        "avalonia-window.json");
+
+    private static WindowPlacement LoadWindowPlacement()
+    {
+        try
+        {
+            if (File.Exists(WindowPlacementPath))
+            {
+                var placement = System.Text.Json.JsonSerializer.Deserialize<WindowPlacement>(File.ReadAllText(WindowPlacementPath));
+                if (placement is not null && placement.Width >= 300 && placement.Height >= 420) return placement;
+            }
+        }
+        catch (Exception ex)
+        { _ = ex; }
+        return WindowPlacement.Default;
+    }
+
+    private void ApplyWindowPlacement(WindowPlacement placement)
+    {
+        var compact = placement.Compact;
+        if (compact) Classes.Add("compact");
+        else Classes.Remove("compact");
+        ApplySidebarColumn(compact, DataContext is MainWindowViewModel vm && vm.IsSidebarCollapsed);
+        MinWidth = compact ? 300 : 600;
+        MinHeight = 420;
+        ChatFlow.SetEmoteSize(compact ? 22 : 36);
+
+        var screen = Screens?.ScreenFromPoint(Position) ?? Screens?.ScreenFromWindow(this) ?? Screens?.Primary;
+        int width = placement.Width, height = placement.Height, x = placement.X, y = placement.Y;
+        if (screen?.WorkingArea is { } area)
+        {
+            (x, y, width, height) = WindowPlacement.ClampToScreen(
+                placement.X, placement.Y, placement.Width, placement.Height,
+                area.X, area.Y, area.Width, area.Height, (int)MinWidth, 420, screen.Scaling);
+        }
+        ClientSize = new global::Avalonia.Size(width, height);
+        Width = width;
+        Height = height;
+        if (x >= 0 && y >= 0)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Position = new PixelPoint(x, y);
+        }
+        InvalidateMeasure();
+    }
+
+    private void ApplySidebarColumn(bool compact, bool collapsed)
+    {
+        var column = ShellGrid.ColumnDefinitions[0];
+        if (compact)
+        {
+            if (column.Width.IsAbsolute && column.Width.Value >= MinimumSidebarWidth)
+                _sidebarWidth = Math.Clamp(column.Width.Value, MinimumSidebarWidth, MaximumSidebarWidth);
+            column.MinWidth = 0;
+            column.MaxWidth = 0;
+            column.Width = new GridLength(0);
+            return;
+        }
+        if (collapsed)
+        {
+            if (column.Width.IsAbsolute && column.Width.Value >= MinimumSidebarWidth)
+                _sidebarWidth = Math.Clamp(column.Width.Value, MinimumSidebarWidth, MaximumSidebarWidth);
+            column.MinWidth = 0;
+            column.MaxWidth = 56;
+            column.Width = new GridLength(56);
+            return;
+        }
+        column.MinWidth = MinimumSidebarWidth;
+        column.MaxWidth = MaximumSidebarWidth;
+        column.Width = new GridLength(_sidebarWidth);
+    }
+
+    private void RememberWindowPlacement()
+    {
+        if (Environment.GetEnvironmentVariable("NEON_SKIP_WINDOW_PERSIST") == "1") return;
+        if (DataContext is not MainWindowViewModel vm) return;
+        _placement = _placement.Remember(Position.X, Position.Y, (int)Width, (int)Height) with
+        {
+            Compact = vm.IsCompactMode
+        };
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(WindowPlacementPath)!);
+            File.WriteAllText(WindowPlacementPath, System.Text.Json.JsonSerializer.Serialize(_placement));
+        }
+        catch (Exception ex)
+        { _ = ex; }
+    }
+
+    private bool _applyingPlacement;
+    private void HandleViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(MainWindowViewModel.IsCompactMode) && e.PropertyName != nameof(MainWindowViewModel.IsSidebarCollapsed)) return;
+        if (DataContext is not MainWindowViewModel vm) return;
+        if (e.PropertyName == nameof(MainWindowViewModel.IsCompactMode) && !_applyingPlacement)
+        {
+            _placement = _placement.ToggleCompact(Position.X, Position.Y, (int)Width, (int)Height);
+            ApplyWindowPlacement(_placement);
+            SavePlacement(_placement);
+        }
+        else
+        {
+            ApplySidebarColumn(vm.IsCompactMode, vm.IsSidebarCollapsed);
+        }
+        UpdateHeaderOverflow();
+    }
+
+    private void SavePlacement(WindowPlacement placement)
+    {
+        _placement = placement;
+        if (Environment.GetEnvironmentVariable("NEON_SKIP_WINDOW_PERSIST") == "1") return;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(WindowPlacementPath)!);
+            File.WriteAllText(WindowPlacementPath, System.Text.Json.JsonSerializer.Serialize(_placement));
+        }
+        catch (Exception ex)
+        { _ = ex; }
+    }
+
+    private double _headerTextWidth;
+
+    private void UpdateHeaderOverflow()
+    {
+        if (DataContext is not MainWindowViewModel vm || HeaderTextActions is null || HeaderPlatformRow is null) return;
+        if (vm.ShowHeaderTextActions)
+        {
+            HeaderTextActions.Measure(new global::Avalonia.Size(double.PositiveInfinity, 48));
+            if (HeaderTextActions.DesiredSize.Width > 1) _headerTextWidth = HeaderTextActions.DesiredSize.Width;
+        }
+        HeaderPlatformRow.Measure(new global::Avalonia.Size(double.PositiveInfinity, 48));
+        var required = HeaderBrand.Bounds.Width + _headerTextWidth + HeaderPlatformRow.DesiredSize.Width + 24;
+        vm.SetHeaderOverflow(HeaderBar.Bounds.Width > 1 && required > HeaderBar.Bounds.Width);
+    }
+    private void OpenNeonLogin(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        global::Avalonia.Controls.TopLevel.GetTopLevel(this)?.Launcher?.LaunchUriAsync(new System.Uri("https://auth.jaldelix.tv/"));
+    }
+
+    private void ChatScrollViewerPointerEntered(object? sender, PointerEventArgs e)
+    {
+    }
+
+    private void ChatScrollViewerPointerExited(object? sender, PointerEventArgs e)
+    {
+        if (IsChatAtBottom())
+        {
+            _chatUserScrolledUp = false;
+            ScrollChatToNewest();
+        }
+    }
+
+    private void ChatScrollViewerScrolled(object? sender, ScrollChangedEventArgs e)
+    {
+        if (_settingChatOffset)
+        {
+            return;
+        }
+
+        if (Math.Abs(e.ExtentDelta.Y) > 0.01 || Math.Abs(e.ViewportDelta.Y) > 0.01)
+        {
+            QueueScrollChatToNewest();
+            return;
+        }
+
+        _chatUserScrolledUp = !IsChatAtBottom();
+    }
+
+    private bool IsChatAtBottom()
+    {
+        return ChatScrollViewer.Extent.Height <= ChatScrollViewer.Viewport.Height + 8 ||
+               ChatScrollViewer.Offset.Y >= ChatScrollViewer.Extent.Height - ChatScrollViewer.Viewport.Height - 8;
+    }
+
+    private void ScrollChatToNewest()
+    {
+        if (_chatUserScrolledUp)
+        {
+            return;
+        }
+
+        if (ChatScrollViewer.Extent.Height <= ChatScrollViewer.Viewport.Height)
+        {
+            return;
+        }
+
+        _settingChatOffset = true;
+        try
+        {
+            ChatScrollViewer.Offset = new global::Avalonia.Vector(
+                ChatScrollViewer.Offset.X,
+                Math.Max(0, ChatScrollViewer.Extent.Height - ChatScrollViewer.Viewport.Height));
+        }
+        finally
+        {
+            _settingChatOffset = false;
+        }
+    }
+
+    private void QueueScrollChatToNewest()
+    {
+        Dispatcher.UIThread.Post(ScrollChatToNewest, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(ScrollChatToNewest, DispatcherPriority.Render);
+    }
+
+    private void OpenOverlay(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (_overlay is { IsVisible: true })
+        {
+            _overlay.Activate();
+            return;
+        }
+
+        _overlay = new OverlayWindow { DataContext = DataContext };
+        _overlay.Closed += (_, _) => _overlay = null;
+        _overlay.Show();
+    }
+
+    private async void OpenOverlaySettings(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vm)
+        {
+            await new OverlaySettingsWindow(vm).ShowDialog(this);
+        }
+    }
+
+    private async void CopyOverlayLink(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (DataContext is not MainWindowViewModel vm)
+        {
+            return;
+        }
+
+        var clipboard = global::Avalonia.Controls.TopLevel.GetTopLevel(this)?.Clipboard;
+        if (clipboard is not null)
+        {
+            await clipboard.SetTextAsync(vm.OverlayUrl);
+        }
+    }
+
+    private static Control BuildBadgeItem()
+    {
+        var root = new Grid();
+        root.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        root.Bind(Visual.IsVisibleProperty, new Binding("ShouldShow"));
+
+        var image = new Image { Stretch = Stretch.Uniform };
+        image.Classes.Add("badge-image");
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        image.Bind(Visual.IsVisibleProperty, new Binding("HasImage"));
+        root.Children.Add(image);
+
+        var overflow = new Border
+        {
+            CornerRadius = new CornerRadius(3),
+            Padding = new Thickness(3, 1, 3, 1)
+        };
+        overflow.Bind(Border.BackgroundProperty, new Binding("Color"));
+        overflow.Bind(Visual.IsVisibleProperty, new Binding("IsOverflow"));
+
+        var label = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFFF3F7FFu),
+            FontSize = 8,
+            FontWeight = FontWeight.Bold
+        };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        overflow.Child = label;
+        root.Children.Add(overflow);
+
+        return root;
+    }
+
+    private static Control BuildRequestLogItem()
+    {
+        var root = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("52,*,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
+            Margin = new Thickness(0, 2, 0, 2)
+        };
+
+        root.Children.Add(CreateLogCell("TimeLabel", 0, 0, null, false));
+        root.Children.Add(CreateLogCell("Platform", 0, 1, new ImmutableSolidColorBrush(0xFFF3F7FFu), true));
+        root.Children.Add(CreateLogCell("HttpLabel", 0, 2, null, false));
+        root.Children.Add(CreateLogCell("Operation", 1, 0, null, true));
+        root.Children.Add(CreateLogCell("Code", 1, 1, new ImmutableSolidColorBrush(0xFFF5C451u), true));
+        root.Children.Add(CreateLogCell("RetryLabel", 1, 2, null, true));
+
+        return root;
+    }
+
+    private static TextBlock CreateLogCell(string path, int row, int column, IBrush? foreground, bool trim)
+    {
+        var text = new TextBlock { FontSize = 10 };
+        if (row != 0)
+        {
+            Grid.SetRow(text, row);
+        }
+        if (column != 0)
+        {
+            Grid.SetColumn(text, column);
+        }
+        text.Bind(TextBlock.TextProperty, new Binding(path));
+        if (foreground is null)
+        {
+            text.Classes.Add("muted");
+        }
+        else
+        {
+            text.Foreground = foreground;
+        }
+        if (trim)
+        {
+            text.TextTrimming = TextTrimming.CharacterEllipsis;
+        }
+        return text;
     }
 }

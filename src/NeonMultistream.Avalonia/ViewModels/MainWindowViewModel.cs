@@ -107,7 +107,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     {
         try
         {
-            if (_login.Current is null) throw new InvalidOperationException("Sign in with NeonLogin before connecting Twitch chat.");
+            if (_login.Current is null) throw new InvalidOperationException("Sign in with NeonLogin to connect Twitch chat.");
             await _twitch.ConnectAsync(ChannelInput, _login.Current);
             IsSidebarCollapsed = true;
             return true;
