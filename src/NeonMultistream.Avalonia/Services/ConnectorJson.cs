@@ -14,7 +14,7 @@ internal static class ConnectorJson
                 if (value.ValueKind == JsonValueKind.String)
                     return value.GetString() ?? string.Empty;
                 if (value.ValueKind is JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False)
-                    return value.ToString();
+                    return value.GetRawText();
                 if (value.ValueKind == JsonValueKind.Object)
                 {
                     var nested = String(
