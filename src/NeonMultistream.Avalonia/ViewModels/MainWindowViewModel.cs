@@ -636,7 +636,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         ? (string.IsNullOrEmpty(session.UserName) ? "Signed in with NeonLogin" : $"Signed in as {session.UserName}")
         : "Not signed in";
     public string SignInActionLabel => _login.Current is null ? "Sign in" : "Sign in again";
-    public void ClearOverlay() => _overlayServer.Clear();
+    public void ClearOverlay() { Messages.Clear(); _overlayServer.Clear(); }
     public void SaveOverlaySettings(OverlaySettings settings) => _overlayServer.UpdateSettings(settings);
 
     public async ValueTask DisposeAsync()

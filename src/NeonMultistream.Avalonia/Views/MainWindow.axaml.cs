@@ -499,7 +499,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        _overlay = new OverlayWindow { DataContext = DataContext };
+        _overlay = new OverlayWindow { DataContext = DataContext, Topmost = DataContext is MainWindowViewModel { OverlaySettings.AlwaysOnTop: true } };
+        _overlay.PinButton!.Content = _overlay.Topmost ? "Pin" : "Float";
         _overlay.Closed += (_, _) => _overlay = null;
         _overlay.Show();
     }
