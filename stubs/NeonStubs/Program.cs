@@ -45,6 +45,7 @@ app.MapPost("/chat/{platform}/{channel}", (string platform, string channel, View
 NeonLoginStub.Map(app, world);
 KickStub.Map(app, world);
 VeloraStub.Map(app, world, control);
+YouTubeStub.Map(app, world);
 ImageStub.Map(app);
 
 _ = ConnectProxy.RunAsync(proxyPort, tlsPort, app.Lifetime.ApplicationStopping);

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace NeonStubs;
 
@@ -16,6 +17,7 @@ public sealed class Account
     public bool ApproveSignIn { get; set; } = true;
     public bool TwitchCanSend { get; set; } = true;
     public int AccessTokenLifetimeSeconds { get; set; } = 3600;
+    [JsonPropertyName("youtube_live")]
     public bool YouTubeLive { get; set; } = true;
 
     public object User => new { username = Username, twitch_login = TwitchLogin, kick_slug = KickSlug, kick_username = KickUsername, velora_username = VeloraUsername };
