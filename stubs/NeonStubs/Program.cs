@@ -46,6 +46,7 @@ NeonLoginStub.Map(app, world);
 KickStub.Map(app, world);
 VeloraStub.Map(app, world, control);
 YouTubeStub.Map(app, world);
+TwitchStub.Map(app, world);
 ImageStub.Map(app);
 
 _ = ConnectProxy.RunAsync(proxyPort, tlsPort, app.Lifetime.ApplicationStopping);

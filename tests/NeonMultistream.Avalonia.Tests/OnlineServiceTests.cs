@@ -17,7 +17,7 @@ public sealed class OnlineServiceTests
         new NeonLoginSessionService().SignOut();
         var viewModel = new MainWindowViewModel();
         viewModel.SignInCommand.Execute(null);
-        await Stubs.UntilAsync(() => viewModel.SendStatus.StartsWith("Connected to Velora, Kick, YouTube Live."));
+        await Stubs.UntilAsync(() => viewModel.SendStatus.StartsWith("Connected to Twitch, Velora, Kick, YouTube Live."));
         return viewModel;
     }
 
@@ -31,7 +31,7 @@ public sealed class OnlineServiceTests
         await viewModel.DisposeAsync();
 
         var restored = new MainWindowViewModel();
-        await Stubs.UntilAsync(() => restored.SendStatus.StartsWith("Connected to Velora, Kick, YouTube Live."));
+        await Stubs.UntilAsync(() => restored.SendStatus.StartsWith("Connected to Twitch, Velora, Kick, YouTube Live."));
         Assert.Equal("Signed in as NeonTester", restored.AccountStatusText);
         Assert.NotEqual(saved, File.ReadAllText(SessionPath));
 
@@ -67,8 +67,8 @@ public sealed class OnlineServiceTests
         viewModel.SendTarget = "ALL";
         viewModel.MessageInput = "hello everyone";
         viewModel.SendMessageCommand.Execute(null);
-        await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "hello everyone") && viewModel.SendStatus.Contains("Not sent"));
-        Assert.StartsWith("Sent to YouTube, Kick, Velora. Not sent: Twitch:", viewModel.SendStatus);
+        await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "hello everyone") && viewModel.SendStatus.StartsWith("Sent to"));
+        Assert.Equal("Sent to Twitch, YouTube, Kick, Velora.", viewModel.SendStatus);
 
         viewModel.KickActionCommand.Execute(null);
         await Stubs.UntilAsync(() => viewModel.KickStatus == "Not connected");
