@@ -64,12 +64,6 @@ public sealed class OnlineServiceTests
         await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "hello Kick" && message.Author == "NeonTester"));
         Assert.Equal("Sent to Kick.", viewModel.SendStatus);
 
-        viewModel.SendTarget = "ALL";
-        viewModel.MessageInput = "hello everyone";
-        viewModel.SendMessageCommand.Execute(null);
-        await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "hello everyone") && viewModel.SendStatus.StartsWith("Sent to"));
-        Assert.Equal("Sent to Twitch, YouTube, Kick, Velora.", viewModel.SendStatus);
-
         viewModel.KickActionCommand.Execute(null);
         await Stubs.UntilAsync(() => viewModel.KickStatus == "Not connected");
         await viewModel.DisposeAsync();

@@ -61,13 +61,11 @@ public sealed class TwitchTests
     }
 
     [AvaloniaFact]
-    public async Task Sends_to_Twitch_and_to_ALL_come_back_in_the_chat()
+    public async Task A_send_to_Twitch_comes_back_in_the_chat()
     {
         var viewModel = await SignedInAsync();
         await SendAsync(viewModel, "Twitch", "hello Twitch");
         Assert.Equal("Sent to Twitch.", viewModel.SendStatus);
-        await SendAsync(viewModel, "ALL", "hello everyone");
-        Assert.StartsWith("Sent to Twitch", viewModel.SendStatus);
         await DoneAsync(viewModel);
     }
 

@@ -81,7 +81,7 @@ public sealed class YouTubeTests : IDisposable
         viewModel.VeloraChannelInput = "";
         viewModel.ConnectChatsCommand.Execute(null);
         await Stubs.UntilAsync(() => viewModel.SendStatus.Contains("Velora needs a channel"));
-        Assert.Matches(@"^Connected to (.+, )?Kick, YouTube Live\. Skipped: (.+; )?Velora needs a channel\.$", viewModel.SendStatus);
+        Assert.Equal("Connected to Twitch, Kick, YouTube Live. Skipped: Velora needs a channel.", viewModel.SendStatus);
         await viewModel.DisposeAsync();
     }
 
@@ -91,8 +91,8 @@ public sealed class YouTubeTests : IDisposable
         var viewModel = await SignedInAsync();
         viewModel.MessageInput = "hello all";
         viewModel.SendMessageCommand.Execute(null);
-        await Stubs.UntilAsync(() => new[] { "YouTube Live", "Kick" }.All(platform => viewModel.Messages.Any(message => message.Text == "hello all" && message.Platform == platform)));
-        Assert.Matches(@"^Sent to (.+, )?YouTube, Kick\b", viewModel.SendStatus);
+        await Stubs.UntilAsync(() => new[] { "Twitch", "YouTube Live", "Kick", "Velora" }.All(platform => viewModel.Messages.Any(message => message.Text == "hello all" && message.Platform == platform)));
+        Assert.Equal("Sent to Twitch, YouTube, Kick, Velora.", viewModel.SendStatus);
 
         await Stubs.SetAsync("/account", new { youtube_live = false });
         try
@@ -100,7 +100,7 @@ public sealed class YouTubeTests : IDisposable
             viewModel.MessageInput = "still live?";
             viewModel.SendMessageCommand.Execute(null);
             await Stubs.UntilAsync(() => viewModel.SendStatus.Contains("YouTube: Missing permissions"));
-            Assert.Matches(@"^Sent to (.+, )?Kick\b.* Not sent: .*YouTube: Missing permissions", viewModel.SendStatus);
+            Assert.StartsWith("Sent to Twitch, Kick, Velora. Not sent: YouTube: Missing permissions", viewModel.SendStatus);
         }
         finally { await Stubs.SetAsync("/account", new { youtube_live = true }); }
         await viewModel.DisposeAsync();
