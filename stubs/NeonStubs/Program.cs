@@ -28,7 +28,6 @@ app.UseWebSockets();
 
 var control = $"127.0.0.1:{controlPort}";
 app.MapGet("/health", () => "ok").RequireHost(control);
-app.MapGet("/account", () => Results.Json(world.Account, World.Json)).RequireHost(control);
 app.MapPost("/account", (JsonObject fields) =>
 {
     world.SetAccount(fields);
