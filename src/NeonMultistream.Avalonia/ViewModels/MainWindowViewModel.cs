@@ -51,23 +51,24 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         ToggleSidebarCollapseCommand = new RelayCommand(_ => IsSidebarCollapsed = !IsSidebarCollapsed);
         ConnectChatsCommand = new AsyncRelayCommand(ConnectChatsAsync);
         ClearChatCommand = new RelayCommand(_ => Messages.Clear());
+        // Connector events keep the priority of await continuations: a status raised before an awaited call lands before its outcome.
         _twitch.MessageReceived += message => Dispatcher.UIThread.Post(() =>
         {
             AddConnectorMessage(message, "#9146FF");
             NoteReceiving("Twitch");
-        });
-        _twitch.StatusChanged += status => Dispatcher.UIThread.Post(() => ApplyStatus("Twitch", "chat_connect", status, value => ConnectionStatus = value));
+        }, DispatcherPriority.Normal);
+        _twitch.StatusChanged += status => Dispatcher.UIThread.Post(() => ApplyStatus("Twitch", "chat_connect", status, value => ConnectionStatus = value), DispatcherPriority.Normal);
         _velora.MessageReceived += message => Dispatcher.UIThread.Post(() =>
         {
             AddConnectorMessage(message, "#E2AF00");
             NoteReceiving("Velora");
-        });
-        _velora.StatusChanged += status => Dispatcher.UIThread.Post(() => ApplyStatus("Velora", "chat_poll", status, value => VeloraStatus = value));
+        }, DispatcherPriority.Normal);
+        _velora.StatusChanged += status => Dispatcher.UIThread.Post(() => ApplyStatus("Velora", "chat_poll", status, value => VeloraStatus = value), DispatcherPriority.Normal);
         _kick.MessageReceived += message => Dispatcher.UIThread.Post(() =>
         {
             AddConnectorMessage(message, "#53FC18");
             NoteReceiving("Kick");
-        });
+        }, DispatcherPriority.Normal);
         _kick.StatusChanged += status => Dispatcher.UIThread.Post(() =>
         {
             var state = ConnectorDiagnostics.Classify(status.ToLowerInvariant());
@@ -81,7 +82,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 KickStatus = ConnectorDiagnostics.Sanitize(status);
                 ConnectorNotice = "Kick: " + KickStatus;
             }
-        });
+        }, DispatcherPriority.Normal);
         _kick.Diagnostic += diagnostic => Dispatcher.UIThread.Post(() =>
         {
             var updateChip = diagnostic.State is ChatLinkState.ConnectedReceiving or ChatLinkState.ConnectedAwaiting or ChatLinkState.Reconnecting or ChatLinkState.Connecting || Platforms.First(item => item.Name == "Kick").Health is not (ChatLinkState.ConnectedReceiving or ChatLinkState.ConnectedAwaiting);
@@ -93,13 +94,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 OnPropertyChanged(nameof(IsKickReconnectVisible));
             }
             ConnectorNotice = "Kick: " + diagnostic.Summary;
-        });
+        }, DispatcherPriority.Normal);
         _youtube.MessageReceived += message => Dispatcher.UIThread.Post(() =>
         {
             AddConnectorMessage(message, "#FF3D45");
             NoteReceiving("YouTube Live");
-        });
-        _youtube.StatusChanged += status => Dispatcher.UIThread.Post(() => ApplyStatus("YouTube Live", "live_chat", status, value => YouTubeStatus = value));
+        }, DispatcherPriority.Normal);
+        _youtube.StatusChanged += status => Dispatcher.UIThread.Post(() => ApplyStatus("YouTube Live", "live_chat", status, value => YouTubeStatus = value), DispatcherPriority.Normal);
         _ = RestoreLoginAsync();
     }
 
