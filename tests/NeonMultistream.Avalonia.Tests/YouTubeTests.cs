@@ -36,6 +36,7 @@ public sealed class YouTubeTests : IDisposable
         await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Author == "Fan"));
         var viewer = viewModel.Messages.Single(message => message.Author == "YtViewer");
         Assert.Equal(("YouTube Live", "hello stream"), (viewer.Platform, viewer.Text));
+        Assert.Same(viewModel.PlatformTabs.Single(tab => tab.Name == "YouTube").Icon, viewer.PlatformIcon);
         Assert.Equal(["Moderator", "Member"], viewer.Badges.Select(badge => badge.Label));
         Assert.Equal("superChatEvent", viewModel.Messages.Single(message => message.Author == "Fan").EventType);
         Assert.Equal("Connected, receiving", viewModel.YouTubeStatus);

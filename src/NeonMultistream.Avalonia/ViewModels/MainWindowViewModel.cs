@@ -299,7 +299,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     private void AddConnectorMessage(ConnectorChatMessage message, string accent)
     {
         var messageViewModel = new ChatMessage(message.Author, message.Platform, accent, message.Text, false, message.AuthorColor, message.Channel,
-            PlatformTabs.FirstOrDefault(platform => platform.Name.Equals(message.Platform, StringComparison.OrdinalIgnoreCase))?.Icon,
+            PlatformTabs.FirstOrDefault(platform => platform.Name.Equals(message.Platform == "YouTube Live" ? "YouTube" : message.Platform, StringComparison.OrdinalIgnoreCase))?.Icon,
             message.Badges?.Select(badge => new ChatBadge(badge.Label, badge.Color, badge.Url, badge.Key, badge.Version)),
             message.EventType,
             message.SubscriptionMonths)

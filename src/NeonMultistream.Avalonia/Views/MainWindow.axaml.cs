@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         ShellGrid.ColumnDefinitions[0].Width = new GridLength(_sidebarWidth);
         SidebarResizeHandle.AddHandler(Thumb.DragCompletedEvent, (_, _) => RememberSidebarWidth(), global::Avalonia.Interactivity.RoutingStrategies.Bubble, true);
         Closed += (_, _) => RememberSidebarWidth();
-        Closed += (_, _) => RememberWindowPlacement();
+        Closing += (_, _) => RememberWindowPlacement();
         Closed += (_, _) => _updateLifetime.Cancel();
         var vm = new MainWindowViewModel();
         DataContext = vm;
