@@ -1,5 +1,6 @@
 // Stand-in for Kick: the chatroom lookup on kick.com, realtime discovery on web.kick.com, the Pusher websocket
-// (ws-us2.pusher.com) and the chat broker's multistream-kick.php. Messages posted into a channel reach its subscribers.
+// (ws-us2.pusher.com) and the chat broker's multistream-kick.php, which refuses a send with a NeonLogin reconnect link
+// while the account may not send (kick_can_send). Messages posted into a channel reach its subscribers.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -27,16 +28,22 @@ public static class KickStub
 
         app.MapMethods("/api/multistream-kick.php", ["GET", "POST"], async (HttpRequest request, string? action, string? channel) =>
         {
-            if (world.Bearer(request, "session") is null)
+            if (world.Bearer(request, "session") is not { } session)
                 return Results.Json(new { error = "session_expired", state = "AuthenticationExpired", message = "NeonLogin session expired. Sign in again." }, statusCode: 401);
             channel = (channel ?? "").ToLowerInvariant();
             if (!world.ChannelExists("kick", channel))
                 return Results.Json(new { error = "channel_not_found", message = $"Kick channel #{channel} was not found." }, statusCode: 404);
             if (action == "status")
-                return Results.Json(new { can_send = true, is_live = true, chat_available = true, broadcaster_user_id = world.ChannelId("kick", channel) });
+                return Results.Json(new { can_send = world.Account.KickCanSend, is_live = true, chat_available = true, broadcaster_user_id = world.ChannelId("kick", channel) });
             var content = (await request.ReadFromJsonAsync<JsonObject>())?["content"]?.GetValue<string>()?.Trim() ?? "";
             if (action != "send" || content.Length == 0)
                 return Results.Json(new { error = "bad_request", message = "Nothing to send." }, statusCode: 400);
+            if (!world.Account.KickCanSend)
+                return Results.Json(new
+                {
+                    error = "missing_scope", state = "MissingPermissions", message = "Kick chat:write permission is missing.",
+                    reconnect_url = NeonLoginStub.ReconnectUrl(world, session, "kick")
+                }, statusCode: 403);
             var post = world.Post("kick", channel, world.Account.KickUsername, content);
             return Results.Json(new { success = true, is_sent = true, message_id = post.Id });
         }).RequireHost("chat-broker.example");

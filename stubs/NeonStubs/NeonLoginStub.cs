@@ -1,5 +1,6 @@
-// Stand-in for NeonLogin (jaldelix.tv/NeonLogin, auth.jaldelix.tv), the beta update manifest and download, and the
-// jaldelix.tv Twitch badge catalog. Tokens are issued and checked by World; none is a fixed string.
+// Stand-in for NeonLogin (jaldelix.tv/NeonLogin, auth.jaldelix.tv, and the reconnect page that grants the chat broker
+// the right to send to Twitch or Kick), the beta update manifest and download, and the jaldelix.tv Twitch badge
+// catalog. Tokens are issued and checked by World; none is a fixed string.
 using System.Text.Json.Nodes;
 
 namespace NeonStubs;
@@ -51,6 +52,16 @@ public static class NeonLoginStub
             ? Results.Json(new { error = "invalid_session" }, statusCode: 401)
             : Results.Json(new { valid = true, user = world.Account.User })).RequireHost("jaldelix.tv");
 
+        // The page a broker's reconnect_url opens: it grants the broker the right to send to that platform.
+        app.MapGet("/NeonLogin/reconnect/{platform}", (string platform, string? token) =>
+        {
+            if (platform is not ("twitch" or "kick") || world.Check(token, "reconnect") is null)
+                return Results.Content("<!doctype html><title>NeonLogin</title><p>This reconnect link is invalid or used.</p>", "text/html", statusCode: 400);
+            world.Revoke(token!);
+            world.Update(state => { if (platform == "kick") state.Account.KickCanSend = true; else state.Account.TwitchCanSend = true; });
+            return Results.Content($"<!doctype html><title>NeonLogin</title><p>{(platform == "kick" ? "Kick" : "Twitch")} reconnected: chat messages can be sent.</p>", "text/html");
+        }).RequireHost("jaldelix.tv");
+
         app.MapGet("/", () => Results.Content(
             "<!doctype html><title>NeonLogin</title><h1>NeonLogin</h1><p>Signed in as " + world.Account.Username + ".</p>", "text/html"))
             .RequireHost("auth.jaldelix.tv");
@@ -77,6 +88,10 @@ public static class NeonLoginStub
             }.Select(badge => new { set_id = badge.Set, id = badge.Id, title = badge.Title, image_url = $"https://static-cdn.jtvnw.net/badges/v1/{badge.Set}-{badge.Id}/3" })
         })).RequireHost("jaldelix.tv");
     }
+
+    /// A one-time link to the reconnect page for the session's account.
+    public static string ReconnectUrl(World world, IssuedToken session, string platform) =>
+        $"https://jaldelix.tv/NeonLogin/reconnect/{platform}?token=" + world.Issue("reconnect", TimeSpan.FromMinutes(10), session.Session);
 
     private static string IssueAccess(World world, string session) =>
         world.Issue("access", TimeSpan.FromSeconds(world.Account.AccessTokenLifetimeSeconds), session);

@@ -1,6 +1,6 @@
 // Stand-in for Twitch: the chat's IRC WebSocket (irc-ws.chat.twitch.tv) for anonymous readers, the chat broker's
-// multistream-twitch.php, and the NeonLogin page that grants the broker the right to send. Messages posted into a
-// channel reach the clients joined to it, with Twitch's tags.
+// multistream-twitch.php, which refuses a send with a NeonLogin reconnect link while the account may not send.
+// Messages posted into a channel reach the clients joined to it, with Twitch's tags.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -31,20 +31,11 @@ public static class TwitchStub
                 return Results.Json(new
                 {
                     error = "missing_scope", state = "MissingPermissions", message = "Twitch chat:write permission is missing.",
-                    reconnect_url = "https://jaldelix.tv/NeonLogin/reconnect/twitch?token=" + world.Issue("reconnect", TimeSpan.FromMinutes(10), session.Session)
+                    reconnect_url = NeonLoginStub.ReconnectUrl(world, session, "twitch")
                 }, statusCode: 403);
             var post = world.Post("twitch", channel, world.Account.TwitchLogin, content);
             return Results.Json(new { success = true, message_id = post.Id });
         }).RequireHost("chat-broker.example");
-
-        app.MapGet("/NeonLogin/reconnect/twitch", (string? token) =>
-        {
-            if (world.Check(token, "reconnect") is null)
-                return Results.Content("<!doctype html><title>NeonLogin</title><p>This reconnect link is invalid or used.</p>", "text/html", statusCode: 400);
-            world.Revoke(token!);
-            world.Update(state => state.Account.TwitchCanSend = true);
-            return Results.Content("<!doctype html><title>NeonLogin</title><p>Twitch reconnected: chat messages can be sent.</p>", "text/html");
-        }).RequireHost("jaldelix.tv");
     }
 
     private static async Task IrcAsync(HttpContext context, World world)

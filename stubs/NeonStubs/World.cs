@@ -16,6 +16,7 @@ public sealed class Account
     public string VeloraUsername { get; set; } = "neontester";
     public bool ApproveSignIn { get; set; } = true;
     public bool TwitchCanSend { get; set; } = true;
+    public bool KickCanSend { get; set; } = true;
     public int AccessTokenLifetimeSeconds { get; set; } = 3600;
     [JsonPropertyName("youtube_live")]
     public bool YouTubeLive { get; set; } = true;

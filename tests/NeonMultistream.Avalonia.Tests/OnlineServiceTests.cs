@@ -69,6 +69,30 @@ public sealed class OnlineServiceTests
         await viewModel.DisposeAsync();
     }
 
+    [AvaloniaFact]
+    public async Task Without_permission_Reconnect_Kick_grants_it()
+    {
+        var viewModel = await SignedInAsync();
+        await Stubs.SetAsync("/account", new { kick_can_send = false });
+        try
+        {
+            viewModel.SendTarget = "Kick";
+            viewModel.MessageInput = "let me talk";
+            viewModel.SendMessageCommand.Execute(null);
+            await Stubs.UntilAsync(() => viewModel.IsKickReconnectVisible);
+            Assert.Equal("Kick: Missing permissions", viewModel.SendStatus);
+
+            viewModel.ReconnectKickCommand.Execute(null);
+            await Stubs.UntilAsync(() => !viewModel.IsKickReconnectVisible);
+            Assert.Contains("https://jaldelix.tv/NeonLogin/reconnect/kick?token=", Stubs.BrowserLog);
+            viewModel.MessageInput = "let me talk";
+            viewModel.SendMessageCommand.Execute(null);
+            await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "let me talk" && message.Author == "NeonTester"));
+        }
+        finally { await Stubs.SetAsync("/account", new { kick_can_send = true }); }
+        await viewModel.DisposeAsync();
+    }
+
     [Fact]
     public async Task Kick_refuses_a_missing_channel_and_a_send_without_a_valid_session()
     {
