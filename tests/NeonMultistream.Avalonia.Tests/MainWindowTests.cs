@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
@@ -106,16 +109,43 @@ public sealed class MainWindowTests
         window.Close();
     }
 
+    // Serves one two-frame GIF (1×1, 20 ms a frame) on a loopback port: an animated emote.
+    private static string ServeAnimatedEmote()
+    {
+        var gif = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAACAAAALAAAAAABAAEAAAICRAEAIfkEAAIAAAAsAAAAAAEAAQAAAgJMAQA7");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: image/gif\r\nContent-Length: {gif.Length}\r\nConnection: close\r\n\r\n").Concat(gif).ToArray());
+            listener.Stop();
+        });
+        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/wave.gif";
+    }
+
     [AvaloniaFact]
-    public void Clear_chat_empties_the_message_list()
+    public async Task Clear_chat_empties_the_message_list_and_stops_its_animated_emotes()
     {
         var (window, viewModel) = Open();
+        var emote = new ChatMedia(ServeAnimatedEmote(), "wave", 0, 3);
+        var message = new ChatMessage("viewer", "Kick", "#53FC18", "wave");
+        message.Media.Add(emote);
+        viewModel.Messages.Add(message);
+        await emote.LoadAsync();
+        var frames = 0;
+        emote.PropertyChanged += (_, e) => frames += e.PropertyName == nameof(ChatMedia.Image) ? 1 : 0;
+        await Stubs.UntilAsync(() => frames >= 2);
 
         Click(ButtonWithContent(window, "Clear chat"));
         Dispatcher.UIThread.RunJobs();
 
         Assert.Empty(viewModel.Messages);
         Assert.Empty(VisibleMessageTexts(window));
+        frames = 0;
+        await Assert.ThrowsAsync<TimeoutException>(() => Stubs.UntilAsync(() => frames > 0, 1));
         window.Close();
     }
 

@@ -44,6 +44,9 @@ public sealed class VeloraTests : IDisposable
         Assert.True(slideshow.IsSlideshow);
         await Stubs.UntilAsync(() => slideshow.HasImage && received.Badges.All(badge => badge.HasImage));
         Assert.Equal("Connected, receiving", viewModel.VeloraStatus);
+        viewModel.ClearChatCommand.Execute(null);
+        var shown = slideshow.Tooltip;
+        await Assert.ThrowsAsync<TimeoutException>(() => Stubs.UntilAsync(() => slideshow.Tooltip != shown, 3));
 
         viewModel.VeloraActionCommand.Execute(null);
         await Stubs.UntilAsync(() => viewModel.VeloraStatus == "Not connected");

@@ -155,6 +155,9 @@ public sealed class ChatBadge : INotifyPropertyChanged
         return slideshow;
     }
 
+    /// Stops the slideshow once its message leaves the chat, so its timer no longer keeps it alive.
+    public void StopSlideshow() => _slideshowTimer?.Stop();
+
     private void AdvanceSlideshow()
     {
         if (_slideshowItems is null || _slideshowItems.Count == 0)

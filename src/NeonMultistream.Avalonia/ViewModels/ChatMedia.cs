@@ -17,6 +17,7 @@ public sealed class ChatMedia : INotifyPropertyChanged
     private IReadOnlyList<AnimatedFrame>? _frames;
     private global::Avalonia.Threading.DispatcherTimer? _animationTimer;
     private int _frameIndex;
+    private bool _stopped;
 
     public ChatMedia(string url, string alt, int? start = null, int? end = null)
     {
@@ -75,7 +76,7 @@ public sealed class ChatMedia : INotifyPropertyChanged
                         Image = frame.Image;
                         _animationTimer.Interval = frame.Duration;
                     };
-                    _animationTimer.Start();
+                    if (!_stopped) _animationTimer.Start();
                 });
                 return;
             }
@@ -87,6 +88,13 @@ public sealed class ChatMedia : INotifyPropertyChanged
         {
             // Keep the text fallback if the image cannot be loaded.
         }
+    }
+
+    /// Stops the animation for good once the message leaves the chat, so its timer no longer keeps it and its frames alive.
+    public void StopAnimation()
+    {
+        _stopped = true;
+        _animationTimer?.Stop();
     }
 
     private static IReadOnlyList<AnimatedFrame> DecodeAnimationFrames(byte[] bytes)

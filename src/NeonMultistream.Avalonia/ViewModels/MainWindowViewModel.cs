@@ -50,7 +50,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         ReconnectKickCommand = new AsyncRelayCommand(ReconnectKickAsync);
         ToggleSidebarCollapseCommand = new RelayCommand(_ => IsSidebarCollapsed = !IsSidebarCollapsed);
         ConnectChatsCommand = new AsyncRelayCommand(ConnectChatsAsync);
-        ClearChatCommand = new RelayCommand(_ => Messages.Clear());
+        ClearChatCommand = new RelayCommand(_ => ClearMessages());
         // Connector events keep the priority of await continuations: a status raised before an awaited call lands before its outcome.
         _twitch.MessageReceived += message => Dispatcher.UIThread.Post(() =>
         {
@@ -353,6 +353,16 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             item.IsVisible = false;
     }
 
+    private void ClearMessages()
+    {
+        foreach (var message in Messages)
+        {
+            foreach (var media in message.Media) media.StopAnimation();
+            foreach (var badge in message.BadgeDisplay) badge.StopSlideshow();
+        }
+        Messages.Clear();
+    }
+
     private void ClearPreviewMessages()
     {
         if (!_previewMessagesVisible) return;
@@ -637,7 +647,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         ? (string.IsNullOrEmpty(session.UserName) ? "Signed in with NeonLogin" : $"Signed in as {session.UserName}")
         : "Not signed in";
     public string SignInActionLabel => _login.Current is null ? "Sign in" : "Sign in again";
-    public void ClearOverlay() { Messages.Clear(); _overlayServer.Clear(); }
+    public void ClearOverlay() { ClearMessages(); _overlayServer.Clear(); }
     public void SaveOverlaySettings(OverlaySettings settings) => _overlayServer.UpdateSettings(settings);
 
     public async ValueTask DisposeAsync()
