@@ -15,7 +15,7 @@ public sealed class ChatMedia : INotifyPropertyChanged
     private static readonly HttpClient Http = new();
     private Bitmap? _image;
     private IReadOnlyList<AnimatedFrame>? _frames;
-    private global::Avalonia.Threading.DispatcherTimer? _animationTimer;
+    private DispatcherTimer? _animationTimer;
     private int _frameIndex;
     private bool _stopped;
 
@@ -60,7 +60,7 @@ public sealed class ChatMedia : INotifyPropertyChanged
                     _frames = frames;
                     _frameIndex = 0;
                     Image = frames[0].Image;
-                    _animationTimer = new global::Avalonia.Threading.DispatcherTimer
+                    _animationTimer = new DispatcherTimer
                     {
                         Interval = frames[0].Duration
                     };

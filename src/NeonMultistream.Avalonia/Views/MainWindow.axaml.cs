@@ -10,6 +10,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Controls.Chrome;
@@ -47,7 +48,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _sidebarWidth = LoadSidebarWidth();
         ShellGrid.ColumnDefinitions[0].Width = new GridLength(_sidebarWidth);
-        SidebarResizeHandle.AddHandler(Thumb.DragCompletedEvent, (_, _) => RememberSidebarWidth(), global::Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        SidebarResizeHandle.AddHandler(Thumb.DragCompletedEvent, (_, _) => RememberSidebarWidth(), RoutingStrategies.Bubble, true);
         Closed += (_, _) => RememberSidebarWidth();
         Closing += (_, _) => RememberWindowPlacement();
         Closed += (_, _) => _updateLifetime.Cancel();
@@ -96,7 +97,7 @@ public partial class MainWindow : Window
         return holder;
     }
 
-    private async void CheckForUpdates(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private async void CheckForUpdates(object? sender, RoutedEventArgs e)
     {
         await CheckForUpdatesAsync(manual: true);
     }
@@ -167,7 +168,7 @@ public partial class MainWindow : Window
         {
             Title = title,
             Width = 440,
-            SizeToContent = global::Avalonia.Controls.SizeToContent.Height,
+            SizeToContent = SizeToContent.Height,
             CanResize = false,
             ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -199,7 +200,7 @@ public partial class MainWindow : Window
 
         var panel = new StackPanel
         {
-            Margin = new global::Avalonia.Thickness(20),
+            Margin = new Thickness(20),
             Spacing = 16,
             Children =
             {
@@ -207,7 +208,7 @@ public partial class MainWindow : Window
                 {
                     Text = title,
                     Foreground = Brush.Parse("#00F3FF"),
-                    FontWeight = global::Avalonia.Media.FontWeight.Bold,
+                    FontWeight = FontWeight.Bold,
                     FontSize = 16
                 },
                 new TextBlock
@@ -321,7 +322,7 @@ public partial class MainWindow : Window
                 placement.X, placement.Y, placement.Width, placement.Height,
                 area.X, area.Y, area.Width, area.Height, (int)MinWidth, 420, screen.Scaling);
         }
-        ClientSize = new global::Avalonia.Size(width, height);
+        ClientSize = new Size(width, height);
         Width = width;
         Height = height;
         if (x >= 0 && y >= 0)
@@ -413,16 +414,16 @@ public partial class MainWindow : Window
         if (DataContext is not MainWindowViewModel vm || HeaderTextActions is null || HeaderPlatformRow is null) return;
         if (vm.ShowHeaderTextActions)
         {
-            HeaderTextActions.Measure(new global::Avalonia.Size(double.PositiveInfinity, 48));
+            HeaderTextActions.Measure(new Size(double.PositiveInfinity, 48));
             if (HeaderTextActions.DesiredSize.Width > 1) _headerTextWidth = HeaderTextActions.DesiredSize.Width;
         }
-        HeaderPlatformRow.Measure(new global::Avalonia.Size(double.PositiveInfinity, 48));
+        HeaderPlatformRow.Measure(new Size(double.PositiveInfinity, 48));
         var required = HeaderBrand.Bounds.Width + _headerTextWidth + HeaderPlatformRow.DesiredSize.Width + 24;
         vm.SetHeaderOverflow(HeaderBar.Bounds.Width > 1 && required > HeaderBar.Bounds.Width);
     }
-    private void OpenNeonLogin(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private void OpenNeonLogin(object? sender, RoutedEventArgs e)
     {
-        global::Avalonia.Controls.TopLevel.GetTopLevel(this)?.Launcher?.LaunchUriAsync(new System.Uri("https://auth.jaldelix.tv/"));
+        TopLevel.GetTopLevel(this)?.Launcher?.LaunchUriAsync(new Uri("https://auth.jaldelix.tv/"));
     }
 
     private void ChatScrollViewerPointerEntered(object? sender, PointerEventArgs e)
@@ -475,7 +476,7 @@ public partial class MainWindow : Window
         _settingChatOffset = true;
         try
         {
-            ChatScrollViewer.Offset = new global::Avalonia.Vector(
+            ChatScrollViewer.Offset = new Vector(
                 ChatScrollViewer.Offset.X,
                 Math.Max(0, ChatScrollViewer.Extent.Height - ChatScrollViewer.Viewport.Height));
         }
@@ -491,7 +492,7 @@ public partial class MainWindow : Window
         Dispatcher.UIThread.Post(ScrollChatToNewest, DispatcherPriority.Render);
     }
 
-    private void OpenOverlay(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private void OpenOverlay(object? sender, RoutedEventArgs e)
     {
         if (_overlay is { IsVisible: true })
         {
@@ -505,7 +506,7 @@ public partial class MainWindow : Window
         _overlay.Show();
     }
 
-    private async void OpenOverlaySettings(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OpenOverlaySettings(object? sender, RoutedEventArgs e)
     {
         if (DataContext is MainWindowViewModel vm)
         {
@@ -513,14 +514,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void CopyOverlayLink(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private async void CopyOverlayLink(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm)
         {
             return;
         }
 
-        var clipboard = global::Avalonia.Controls.TopLevel.GetTopLevel(this)?.Clipboard;
+        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clipboard is not null)
         {
             await clipboard.SetTextAsync(vm.OverlayUrl);

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -35,7 +36,7 @@ public class OverlayWindow : Window
         e.Handled = true;
     }
 
-    private void OverlayOpacityChanged(object? sender, global::Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+    private void OverlayOpacityChanged(object? sender, RangeBaseValueChangedEventArgs e)
     {
         if (OverlayCard is not null)
         {
@@ -75,10 +76,10 @@ public class OverlayWindow : Window
     {
         if (loadXaml)
         {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            AvaloniaXamlLoader.Load(this);
         }
-        OverlayCard = this.FindNameScope()?.Find<global::Avalonia.Controls.Border>("OverlayCard");
-        PinButton = this.FindNameScope()?.Find<global::Avalonia.Controls.Button>("PinButton");
-        OpacitySlider = this.FindNameScope()?.Find<global::Avalonia.Controls.Slider>("OpacitySlider");
+        OverlayCard = this.FindNameScope()?.Find<Border>("OverlayCard");
+        PinButton = this.FindNameScope()?.Find<Button>("PinButton");
+        OpacitySlider = this.FindNameScope()?.Find<Slider>("OpacitySlider");
     }
 }

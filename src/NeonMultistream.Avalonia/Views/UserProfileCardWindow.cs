@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using NeonMultistream.Avalonia.Services;
 
@@ -80,7 +81,7 @@ public sealed class UserProfileCardWindow : Window
         {
             var bytes = await Http.GetByteArrayAsync(url);
             await using var stream = new MemoryStream(bytes);
-            var bitmap = new global::Avalonia.Media.Imaging.Bitmap(stream);
+            var bitmap = new Bitmap(stream);
             await Dispatcher.UIThread.InvokeAsync(() => target.Source = bitmap);
         }
         catch { }
