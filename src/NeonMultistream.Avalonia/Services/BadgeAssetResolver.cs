@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using NeonMultistream.Avalonia.Services;
-
 namespace NeonMultistream.Avalonia.Services;
 
 public sealed record ResolvedBadgeAsset(string Url, string Title);
@@ -111,8 +109,7 @@ public static class BadgeAssetResolver
                 string? url = ConnectorJson.String(element, "animatedAssetUrl", "staticAssetUrl", "assetUrl", "asset_url", "imageUrl", "image_url", "iconUrl", "icon_url", "url", "src");
                 if (string.IsNullOrWhiteSpace(type) || string.IsNullOrWhiteSpace(url))
                     continue;
-                string resolvedUrl = url;
-                ResolvedBadgeAsset asset = new(resolvedUrl,
+                ResolvedBadgeAsset asset = new(url,
                     ConnectorJson.String(element, "title", "label", "name") is { Length: > 0 } title ? title : type);
                 foreach (string alias in Aliases(type))
                     Add(result, alias, asset);

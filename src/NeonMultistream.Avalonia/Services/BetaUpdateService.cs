@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
-using NeonMultistream.Avalonia.Services;
 namespace NeonMultistream.Avalonia.Services;
 public sealed record BetaUpdateRelease(Version Version, Uri DownloadUrl);
 public sealed class BetaUpdateService

@@ -46,8 +46,8 @@ public static class OverlaySettingsStore
             if (File.Exists(SettingsPath))
                 return JsonSerializer.Deserialize<OverlaySettings>(File.ReadAllText(SettingsPath)) ?? new OverlaySettings();
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
         return new OverlaySettings();
     }
 
@@ -58,7 +58,7 @@ public static class OverlaySettingsStore
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
             File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
     }
 }

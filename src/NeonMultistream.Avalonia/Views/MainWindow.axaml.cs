@@ -26,7 +26,7 @@ namespace NeonMultistream.Avalonia.Views;
 
 public partial class MainWindow : Window
 {
-    private readonly BetaUpdateService _updates = new(null);
+    private readonly BetaUpdateService _updates = new();
     private readonly CancellationTokenSource _updateLifetime = new();
     private readonly UserProfileCardService _userProfiles = new();
     private bool _chatUserScrolledUp;
@@ -144,9 +144,8 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) when (_updateLifetime.IsCancellationRequested)
         {
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             if (manual && !_updateLifetime.IsCancellationRequested)
             {
                 await ShowUpdateDialogAsync(
@@ -245,9 +244,8 @@ public partial class MainWindow : Window
             if (_updateLifetime.IsCancellationRequested) return;
             await new UserProfileCardWindow(profile).ShowDialog(this);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             await ShowUpdateDialogAsync("Profile unavailable", "That user profile could not be loaded right now.");
         }
     }
@@ -262,8 +260,8 @@ public partial class MainWindow : Window
                 if (double.IsFinite(saved)) return Math.Clamp(saved, MinimumSidebarWidth, MaximumSidebarWidth);
             }
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
         return 250.0;
     }
 
@@ -278,8 +276,8 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(Path.GetDirectoryName(SidebarWidthPath)!);
             File.WriteAllText(SidebarWidthPath, System.Text.Json.JsonSerializer.Serialize(_sidebarWidth));
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
     }
 
     private WindowPlacement _placement = WindowPlacement.Default;
@@ -299,8 +297,8 @@ public partial class MainWindow : Window
                 if (placement is not null && placement.Width >= 300 && placement.Height >= 420) return placement;
             }
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
         return WindowPlacement.Default;
     }
 
@@ -320,7 +318,7 @@ public partial class MainWindow : Window
         {
             (x, y, width, height) = WindowPlacement.ClampToScreen(
                 placement.X, placement.Y, placement.Width, placement.Height,
-                area.X, area.Y, area.Width, area.Height, (int)MinWidth, 420, screen.Scaling);
+                area.X, area.Y, area.Width, area.Height, (int)MinWidth, (int)MinHeight, screen.Scaling);
         }
         ClientSize = new Size(width, height);
         Width = width;
@@ -372,8 +370,8 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(Path.GetDirectoryName(WindowPlacementPath)!);
             File.WriteAllText(WindowPlacementPath, System.Text.Json.JsonSerializer.Serialize(_placement));
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
     }
 
     private bool _applyingPlacement;
@@ -403,8 +401,8 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(Path.GetDirectoryName(WindowPlacementPath)!);
             File.WriteAllText(WindowPlacementPath, System.Text.Json.JsonSerializer.Serialize(_placement));
         }
-        catch (Exception ex)
-        { _ = ex; }
+        catch (Exception)
+        { }
     }
 
     private double _headerTextWidth;
