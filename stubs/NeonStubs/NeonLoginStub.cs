@@ -84,7 +84,7 @@ public static class NeonLoginStub
             {
                 ("broadcaster", "1", "Broadcaster"), ("moderator", "1", "Moderator"), ("vip", "1", "VIP"),
                 ("subscriber", "0", "Subscriber"), ("subscriber", "3", "3-Month Subscriber"), ("subscriber", "6", "6-Month Subscriber"),
-                ("bits", "1", "cheer 1"), ("bits", "100", "cheer 100"), ("premium", "1", "Prime Gaming")
+                ("bits", "100", "cheer 100"), ("bits", "1", "cheer 1"), ("premium", "1", "Prime Gaming")
             }.Select(badge => new { set_id = badge.Set, id = badge.Id, title = badge.Title, image_url = $"https://static-cdn.jtvnw.net/badges/v1/{badge.Set}-{badge.Id}/3" })
         })).RequireHost("jaldelix.tv");
     }

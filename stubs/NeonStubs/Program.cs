@@ -2,7 +2,9 @@
 // without them. The program reaches it through HTTPS_PROXY (this proxy port answers CONNECT host:443 with the
 // stand-in's own TLS endpoint) and trusts its CA through SSL_CERT_FILE; stubs/with-stubs sets both. Each request is
 // answered by its Host, as the service of that name would. The control port does what a viewer or the account owner
-// would do elsewhere: post chat messages, set the NeonLogin account, set the announced beta version.
+// would do elsewhere: post chat messages, set the NeonLogin account, set the announced beta version, and stand for a
+// service's outage.
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
 using NeonStubs;
@@ -40,6 +42,15 @@ app.MapPost("/update", (JsonObject body) =>
 }).RequireHost(control);
 app.MapPost("/chat/{platform}/{channel}", (string platform, string channel, ViewerPost post) =>
     Results.Json(world.Post(platform.ToLowerInvariant(), channel, post.Author, post.Text, post.Color, post.Badges, post.Event))).RequireHost(control);
+// An outage of a service as the program sees it: the next request to the path gets an error page, not the service's answer.
+var outages = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+app.MapPost("/outage", (Outage outage) => outages[outage.Path] = outage.Status).RequireHost(control);
+app.Use(async (context, next) =>
+{
+    if (outages.TryRemove(context.Request.Path.Value ?? "", out var status))
+        await Results.Content("<html><body><h1>Service unavailable</h1></body></html>", "text/html", statusCode: status).ExecuteAsync(context);
+    else await next();
+});
 
 NeonLoginStub.Map(app, world);
 KickStub.Map(app, world);
@@ -52,3 +63,4 @@ _ = ConnectProxy.RunAsync(proxyPort, tlsPort, app.Lifetime.ApplicationStopping);
 app.Run();
 
 internal sealed record ViewerPost(string Author, string Text, string? Color, JsonArray? Badges, string? Event);
+internal sealed record Outage(string Path, int Status);

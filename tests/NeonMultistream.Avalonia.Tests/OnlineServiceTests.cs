@@ -58,6 +58,15 @@ public sealed class OnlineServiceTests
         Assert.Equal("https://files.kick.com/badges/moderator.png", Assert.Single(received.Badges).ImageUrl);
         await Stubs.UntilAsync(() => received.BadgeDisplay.Single().HasImage && received.Media.Single().HasImage);
 
+        // A badge image lost to an outage is fetched again for the next message that shows it.
+        await Stubs.SetAsync("/outage", new { path = "/badges/vip.png", status = 502 });
+        var vip = new[] { new { type = "vip", text = "VIP", image_url = "https://files.kick.com/badges/vip.png" } };
+        await Stubs.PostChatAsync("kick", "neontester", new { author = "KickVip", text = "first", badges = vip });
+        await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "first"));
+        await Assert.ThrowsAsync<TimeoutException>(() => Stubs.UntilAsync(() => viewModel.Messages.Single(message => message.Text == "first").Badges.Single().HasImage, 2));
+        await Stubs.PostChatAsync("kick", "neontester", new { author = "KickVip", text = "second", badges = vip });
+        await Stubs.UntilAsync(() => viewModel.Messages.Any(message => message.Text == "second" && message.Badges.Single().HasImage));
+
         viewModel.SendTarget = "Kick";
         viewModel.MessageInput = "hello Kick";
         viewModel.SendMessageCommand.Execute(null);
@@ -103,6 +112,11 @@ public sealed class OnlineServiceTests
         await kick.ConnectAsync("neontester");
         var refused = await Assert.ThrowsAsync<ConnectorFailureException>(() => kick.SendAsync("hi", new NeonLoginSession("expired", "", "", "nobody")));
         Assert.Equal((ChatLinkState.AuthenticationExpired, 401), (refused.State, refused.HttpStatus));
+
+        // A disconnect while the connect is still finding the realtime service ends that connect, not leaves it waiting.
+        kick.Diagnostic += diagnostic => { if (diagnostic.Operation == "realtime_discover") _ = kick.DisconnectAsync(); };
+        await kick.ConnectAsync("neontester").WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(kick.ChatSubscribed);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using Avalonia.Controls;
@@ -89,6 +91,15 @@ public sealed class OverlayTests
         Assert.Equal("before", init.GetProperty("data").GetProperty("history")[0].GetProperty("Text").GetString());
         Assert.Equal(("after", sent.TimeLabel), (message.GetProperty("data").GetProperty("Text").GetString(), message.GetProperty("data").GetProperty("Time").GetString()));
         Assert.Equal("clear", (await NextEventAsync(events)).GetProperty("type").GetString());
+
+        // A browser source that goes away is let go: the server closes its end of the event stream.
+        using var gone = new TcpClient();
+        await gone.ConnectAsync(IPAddress.Loopback, new Uri(server.Url).Port);
+        var stream = gone.GetStream();
+        await stream.WriteAsync("GET /events HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"u8.ToArray());
+        gone.Client.Shutdown(SocketShutdown.Send);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        Assert.Contains("\"init\"", await new StreamReader(stream).ReadToEndAsync(timeout.Token));
     }
 
     [AvaloniaFact]

@@ -55,6 +55,15 @@ public sealed class TwitchTests
         await Stubs.UntilAsync(() => received.Badges.Count == 2 && received.Badges.All(badge => badge.HasImage) && received.Media.Single().HasImage);
         Assert.Equal("Connected, receiving", viewModel.ConnectionStatus);
 
+        // A malformed catalog reply is not kept, and a set's version 1 is its own badge in whatever order the versions come.
+        await Stubs.SetAsync("/outage", new { path = "/api/multistream-twitch-assets.php", status = 200 });
+        ConnectorBadge[] badges = [new("Moderator", Key: "moderator", Version: "1"), new("cheer 1", Key: "bits", Version: "1")];
+        var resolved = new List<string>();
+        await BadgeAssetResolver.ResolveAsync("Twitch", "catalogoutage", badges, (_, asset) => resolved.Add(asset.Url));
+        Assert.Empty(resolved);
+        await BadgeAssetResolver.ResolveAsync("Twitch", "catalogoutage", badges, (_, asset) => resolved.Add(asset.Url));
+        Assert.Equal(["https://static-cdn.jtvnw.net/badges/v1/moderator-1/3", "https://static-cdn.jtvnw.net/badges/v1/bits-1/3"], resolved);
+
         viewModel.TwitchActionCommand.Execute(null);
         await Stubs.UntilAsync(() => viewModel.ConnectionStatus == "Not connected");
         await DoneAsync(viewModel);

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using NeonMultistream.Avalonia.Models;
 using NeonMultistream.Avalonia.Services;
@@ -66,6 +68,13 @@ public sealed class VeloraTests : IDisposable
         viewModel.SendMessageCommand.Execute(null);
         await Stubs.UntilAsync(() => viewModel.SendStatus == "Sent to Velora." && viewModel.Messages.Any(message => message.Platform == "Velora" && message.Text == "hello Velora" && message.Author == "neontester"));
 
+        // A gateway's error page in place of the broker's answer is still the classified send failure.
+        await Stubs.SetAsync("/outage", new { path = "/api/multistream-velora.php", status = 502 });
+        viewModel.MessageInput = "lost to the outage";
+        viewModel.SendMessageCommand.Execute(null);
+        await Stubs.UntilAsync(() => viewModel.SendStatus.StartsWith("Velora: "));
+        var failure = viewModel.Diagnostics.First();
+        Assert.Equal(("Velora", "chat_send", "http_502", 502), (failure.Platform, failure.Operation, failure.Code, failure.HttpStatus));
         await viewModel.DisposeAsync();
     }
 
@@ -94,6 +103,19 @@ public sealed class VeloraTests : IDisposable
         Assert.Contains(card.GetVisualDescendants().OfType<Button>(), button => button.Content as string == "Open profile");
         await Stubs.UntilAsync(() => card.GetVisualDescendants().OfType<Image>().Single().Source is not null);
         card.Close();
+
+        // Closing the main window while a profile still loads ends quietly, with no dialog on the closed window.
+        var window = new MainWindow();
+        window.Show();
+        ((MainWindowViewModel)window.DataContext!).Messages.Add(message);
+        Dispatcher.UIThread.RunJobs();
+        var author = window.GetVisualDescendants().OfType<TextBlock>().First(text => text.Text == "CardViewer");
+        author.RaiseEvent(new PointerPressedEventArgs(author, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), window, default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+        window.Close();
+        await Task.Delay(1000);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(window.OwnedWindows);
         await viewModel.DisposeAsync();
     }
 

@@ -57,7 +57,8 @@ public static class BadgeAssetResolver
             if (!document.RootElement.TryGetProperty("badges", out JsonElement badges) ||
                 badges.ValueKind != JsonValueKind.Array)
                 return result;
-            foreach (JsonElement element in badges.EnumerateArray())
+            // Version 1 first: a set's own version-1 badge comes before another version's stand-in for it.
+            foreach (JsonElement element in badges.EnumerateArray().OrderBy(element => ConnectorJson.String(element, "id", "version") != "1"))
             {
                 string? set = ConnectorJson.String(element, "set_id", "setId", "type");
                 string? version = ConnectorJson.String(element, "id", "version");
@@ -72,6 +73,8 @@ public static class BadgeAssetResolver
         }
         catch
         {
+            // A failed load is not kept: the channel's next badge loads the catalog again.
+            Catalogs.TryRemove("twitch:" + channel.ToLowerInvariant(), out _);
         }
         return result;
     }
@@ -117,6 +120,7 @@ public static class BadgeAssetResolver
         }
         catch
         {
+            Catalogs.TryRemove("velora", out _);
         }
 
         return result;

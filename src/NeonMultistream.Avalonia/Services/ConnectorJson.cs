@@ -29,6 +29,13 @@ internal static class ConnectorJson
         return string.Empty;
     }
 
+    /// A broker's reply; a failed request's error page that is not JSON (HTML or plain text) reads as an empty object.
+    public static JsonDocument Reply(HttpResponseMessage response, string body)
+    {
+        try { return JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { return JsonDocument.Parse("{}"); }
+    }
+
     public static JsonElement Object(JsonElement element, params string[] names)
     {
         foreach (var name in names)

@@ -74,7 +74,7 @@ public sealed class KickPublicChatConnector : IAsyncDisposable
         request.Content = new StringContent(JsonSerializer.Serialize(new { content, type = "user" }), Encoding.UTF8, "application/json");
         using var response = await _http.SendAsync(request, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
-        using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+        using var document = ConnectorJson.Reply(response, body);
         var root = document.RootElement;
         var code = ConnectorJson.String(root, "error", "code");
         if (string.IsNullOrWhiteSpace(code)) code = response.IsSuccessStatusCode ? "sent" : $"http_{(int)response.StatusCode}";
@@ -139,7 +139,9 @@ public sealed class KickPublicChatConnector : IAsyncDisposable
                 try { await Task.Delay(TimeSpan.FromSeconds(delay), cancellationToken); }
                 catch (OperationCanceledException) { break; }
             }
+            catch (Exception) { break; }
         }
+        firstOutcome.TrySetResult(null);
     }
 
     private async Task OpenOnceAsync(int generation, CancellationToken cancellationToken, TaskCompletionSource<Exception?> firstOutcome)
@@ -358,5 +360,5 @@ public sealed class KickPublicChatConnector : IAsyncDisposable
         return client;
     }
 
-    public async ValueTask DisposeAsync() => await DisconnectAsync();
+    public async ValueTask DisposeAsync() { await DisconnectAsync(); _http.Dispose(); }
 }

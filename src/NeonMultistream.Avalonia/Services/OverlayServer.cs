@@ -97,7 +97,8 @@ public sealed class OverlayServer : IDisposable {
                 lock (_gate) history = _history.TakeLast(10).ToList();
                 await WriteEventAsync(stream, new { type = "init", data = new { history, settings = _settings } });
                 try {
-                    await Task.Delay(Timeout.Infinite, _lifetime.Token);
+                    // Held until the browser source disconnects or the server stops.
+                    while (await reader.ReadLineAsync(_lifetime.Token) is not null) { }
                 } catch (OperationCanceledException) {
                 } finally {
                     lock (_gate) _clients.Remove(stream);

@@ -59,7 +59,7 @@ public sealed class TwitchPublicChatConnector : IAsyncDisposable
         request.Content = new StringContent(JsonSerializer.Serialize(new { content }), Encoding.UTF8, "application/json");
         using var response = await _http.SendAsync(request);
         var body = await response.Content.ReadAsStringAsync();
-        using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+        using var document = ConnectorJson.Reply(response, body);
         var root = document.RootElement;
         var code = ConnectorJson.String(root, "error", "code");
         if (code == "missing_scope") throw new TwitchMissingScopeException(ConnectorJson.String(root, "reconnect_url"));
@@ -293,5 +293,5 @@ public sealed class TwitchPublicChatConnector : IAsyncDisposable
         StatusChanged?.Invoke("Not connected");
     }
 
-    public async ValueTask DisposeAsync() => await DisconnectAsync();
+    public async ValueTask DisposeAsync() { await DisconnectAsync(); _http.Dispose(); }
 }

@@ -193,7 +193,7 @@ public sealed class VeloraPublicChatConnector : IAsyncDisposable
         request.Content = new StringContent(JsonSerializer.Serialize(new { content }), System.Text.Encoding.UTF8, "application/json");
         using var response = await _http.SendAsync(request);
         var body = await response.Content.ReadAsStringAsync();
-        using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+        using var document = ConnectorJson.Reply(response, body);
         var root = document.RootElement;
         if (response.IsSuccessStatusCode && ConnectorJson.String(root, "success") != "false" && ConnectorJson.String(root, "is_sent") != "false") return;
         var status = (int)response.StatusCode;
@@ -290,5 +290,5 @@ public sealed class VeloraPublicChatConnector : IAsyncDisposable
         return client;
     }
 
-    public async ValueTask DisposeAsync() => await DisconnectAsync();
+    public async ValueTask DisposeAsync() { await DisconnectAsync(); _http.Dispose(); }
 }

@@ -123,7 +123,7 @@ public sealed class YouTubeLiveChatConnector(NeonLoginSessionService login) : IA
         using (response)
         {
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
-            var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            var document = ConnectorJson.Reply(response, body);
             if (response.IsSuccessStatusCode) return document;
             using (document)
             {
@@ -166,5 +166,5 @@ public sealed class YouTubeLiveChatConnector(NeonLoginSessionService login) : IA
         StatusChanged?.Invoke("Not connected");
     }
 
-    public async ValueTask DisposeAsync() => await DisconnectAsync();
+    public async ValueTask DisposeAsync() { await DisconnectAsync(); _http.Dispose(); }
 }

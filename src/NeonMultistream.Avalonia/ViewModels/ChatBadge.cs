@@ -88,6 +88,8 @@ public sealed class ChatBadge : INotifyPropertyChanged
             var bitmap = await ImageCache.GetOrAdd(url, DownloadImageAsync);
             if (bitmap is null)
             {
+                // A failed download is not kept: the next load of this image tries again.
+                ImageCache.TryRemove(url, out _);
                 return;
             }
 

@@ -244,6 +244,7 @@ public partial class MainWindow : Window
             if (_updateLifetime.IsCancellationRequested) return;
             await new UserProfileCardWindow(profile).ShowDialog(this);
         }
+        catch (OperationCanceledException) when (_updateLifetime.IsCancellationRequested) { }
         catch (Exception)
         {
             await ShowUpdateDialogAsync("Profile unavailable", "That user profile could not be loaded right now.");
