@@ -29,7 +29,7 @@ internal static class ConnectorJson
         return string.Empty;
     }
 
-    /// A broker's reply; a failed request's error page that is not JSON (HTML or plain text) reads as an empty object.
+    /// A service's reply; a failed request's error page that is not JSON (HTML or plain text) reads as an empty object.
     public static JsonDocument Reply(HttpResponseMessage response, string body)
     {
         try { return JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body); }
